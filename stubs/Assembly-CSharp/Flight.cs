@@ -94,9 +94,14 @@ public class Part : MonoBehaviour
         Destroy(gameObject);
     }
 
+    // A vessel whose last part goes goes with it.
     private void OnDestroy()
     {
-        if (vessel != null) vessel.parts.Remove(this);
+        if (vessel == null) return;
+        vessel.parts.Remove(this);
+        if (vessel.parts.Count > 0) return;
+        FlightGlobals.Vessels.Remove(vessel);
+        Destroy(vessel.gameObject);
     }
 }
 
