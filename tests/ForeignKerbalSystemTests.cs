@@ -83,6 +83,8 @@ namespace Tests
             Run("click Build");
             Assert.Contains("<b>Wall Status:</b> INTACT", Screen);
             Assert.Contains("Security Wall constructed.", Screen);
+            Run("wait 12.5");
+            Assert.Contains("1 days / 3.0 hours", Screen);
             Run("toolbar");
             Assert.Empty(GUI.Windows);
             Run("toolbar", "click Close");

@@ -519,12 +519,12 @@ namespace WeldeRa.ForeignKerbalSystem
 
             // Calculate time remaining before next random event
             double now = Planetarium.GetUniversalTime();
-            // Example: 3.5 days left is 75600 s, which shows 3.5 days and 12 hours within the day.
+            // Example: 3.5 days left is 75600 s, which shows 3 whole days and 3 hours within the day.
             double nextRogueTime = LastRogueCheck + (RogueEventIntervalDays * KERBIN_DAY_SECONDS);
             double secondsRemaining = nextRogueTime - now;
             if (secondsRemaining < 0) secondsRemaining = 0;
 
-            double daysRemaining = secondsRemaining / KERBIN_DAY_SECONDS;
+            double daysRemaining = Math.Floor(secondsRemaining / KERBIN_DAY_SECONDS);
             // Hours within the current partial day, from 0 to just under 6.
             double hoursRemainingInDay = (secondsRemaining % KERBIN_DAY_SECONDS) / 3600.0;
 
