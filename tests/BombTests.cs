@@ -153,6 +153,18 @@ namespace Tests
             Assert.True(Gone("b1"));
         }
 
+        [Theory]
+        [InlineData("bomb", "Drop Bomb")]
+        [InlineData("cluster", "Drop Cluster Bomb")]
+        public void ProximityIsArmedOnlyOnceTheCollidersAreBackAfterTheDrop(string payload, string drop)
+        {
+            Run("scene flight", payload + " p1", payload + " p2", "set p1 triggerMode Proximity");
+            // The second payload hangs 4 m under the first, within its proximity distance.
+            Part("p2").transform.position = Part("p1").transform.position + new Vector3(0, -4, 0);
+            Run("menu p1 " + drop, "fly 1");
+            Assert.False(Gone("p1") || Gone("p2"));
+        }
+
         [Fact]
         public void ProximityRayThatMeetsOnlyTheBombsOwnColliderIsIgnored()
         {

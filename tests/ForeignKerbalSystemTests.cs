@@ -113,17 +113,21 @@ namespace Tests
         }
 
         [Fact]
-        public void RemovingTakesTheFirstForeignCrewMemberFor100Funds()
+        public void RemovingTakesTheFirstForeignCrewMemberNotAboardAVesselFor100Funds()
         {
             Run("scene spacecenter", "toolbar", "click Remove");
             Assert.Contains("No Foreign Kerbals available.", Screen);
             ForeignKerbalSystem.ForeignKerbalChance = 1f;
-            Run("recruit Jeb", "recruit Bill", "funds 99", "click Remove");
+            Run("recruit Jeb", "recruit Bill", "recruit Val", "funds 99", "click Remove");
             Assert.Contains("Not enough Funds.", Screen);
-            Run("funds 1000", "click Remove");
-            Assert.Contains("Removed Jeb.", Screen);
+            HighLogic.CurrentGame.CrewRoster.Crew.Single(k => k.name == "Bill").rosterStatus = ProtoCrewMember.RosterStatus.Assigned;
+            Run("funds 1000", "click Remove", "click Remove");
+            Assert.Contains("Removed Val.", Screen);
             Assert.Equal("Bill", HighLogic.CurrentGame.CrewRoster.Crew.Single().name);
-            Assert.Equal(900, Funding.Instance.Funds);
+            Assert.Equal(800, Funding.Instance.Funds);
+            Run("click Remove");
+            Assert.Contains("No Foreign Kerbals available.", Screen);
+            Assert.Equal(800, Funding.Instance.Funds);
         }
 
         [Fact]
@@ -213,7 +217,7 @@ namespace Tests
         [InlineData(0f, 1f, 25000.0, "Successful", true)]
         [InlineData(0f, 0f, 25000.0, "Failed", true)]
         [InlineData(1f, 1f, 25000.0, "Not deployed (Security Disabled)", false)]
-        [InlineData(0f, 1f, 0.0, "Not deployed (Security Disabled)", false)]
+        [InlineData(0f, 1f, 0.0, "Not deployed (Insufficient Funds)", false)]
         public void SecurityIsPaidWhenEnabledAndAffordableAndThePenaltyLandsUnlessItIntercepts(float disable, float intercept, double funds, string response, bool paid)
         {
             ForeignKerbalSystem.RogueEventChance = 1f;
@@ -248,7 +252,7 @@ namespace Tests
             Run("scene spacecenter", "recruit Jeb", "toolbar", "click Remove", "click Build", "wait 14");
             Assert.Empty(HighLogic.CurrentGame.CrewRoster.Crew);
             Assert.True(System.WallBuilt);
-            Assert.Equal("Not deployed (Security Disabled)", System.PendingSecurityResponse);
+            Assert.Equal("Not deployed (Insufficient Funds)", System.PendingSecurityResponse);
         }
 
         [Fact]

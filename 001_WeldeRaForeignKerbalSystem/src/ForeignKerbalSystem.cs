@@ -392,7 +392,7 @@ namespace WeldeRa.ForeignKerbalSystem
             }
             else
             {
-                securityResponse = "Not deployed (Security Disabled)";
+                securityResponse = SecurityEnabled ? "Not deployed (Insufficient Funds)" : "Not deployed (Security Disabled)";
                 totalRepPenalty = repPenalty;
 
                 if (Reputation.Instance != null)
@@ -601,10 +601,11 @@ namespace WeldeRa.ForeignKerbalSystem
 
             // Find the first foreign kerbal
             ProtoCrewMember toRemove = null;
-            // Removes the first match in roster order, the same filter GetForeignKerbalCount uses.
+            // Removes the first match in roster order, with the filter GetForeignKerbalCount uses,
+            // skipping kerbals who are aboard a vessel.
             foreach (ProtoCrewMember pcm in HighLogic.CurrentGame.CrewRoster.Crew)
             {
-                if (pcm.type == ProtoCrewMember.KerbalType.Crew && IsForeignKerbal(pcm))
+                if (pcm.type == ProtoCrewMember.KerbalType.Crew && IsForeignKerbal(pcm) && pcm.rosterStatus != ProtoCrewMember.RosterStatus.Assigned)
                 {
                     toRemove = pcm;
                     break;
@@ -625,6 +626,10 @@ namespace WeldeRa.ForeignKerbalSystem
                 HighLogic.CurrentGame.CrewRoster.Remove(toRemove);
                 
                 statusMessage = Localizer.MsgKerbalRemoved(toRemove.name);
+            }
+            else
+            {
+                statusMessage = Localizer.MsgNoKerbalsAvailable;
             }
         }
 

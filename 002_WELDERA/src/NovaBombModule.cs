@@ -201,8 +201,9 @@ namespace WELDERA
             if (!isDropped || isDetonated || !HighLogic.LoadedSceneIsFlight || !FlightGlobals.ready)
                 return;
 
-            // Proximity / Sensor Trigger Mode
-            if (triggerMode == "Proximity")
+            // Proximity / Sensor Trigger Mode, armed once the colliders are back after the drop so
+            // the ray cannot meet the carrier or a sibling bomb right after release
+            if (triggerMode == "Proximity" && collidersActive)
             {
                 // Below 1 m/s the velocity direction is unreliable, so the ray is cast along the
                 // part's down axis instead.
@@ -475,6 +476,7 @@ namespace WELDERA
             float duration = Mathf.Clamp(Mathf.Sqrt(weightLbs) * 0.06f * falloff, 0.4f, 3.0f);
 
             float elapsed = 0f;
+            Vector3 lastOffset = Vector3.zero;
             while (elapsed < duration)
             {
                 yield return new WaitForEndOfFrame();
@@ -482,12 +484,14 @@ namespace WELDERA
 
                 float currentShake = Mathf.Lerp(intensity, 0f, elapsed / duration);
                 Vector3 shakeOffset = UnityEngine.Random.insideUnitSphere * currentShake;
-                // Offsets accumulate onto the camera position with no reset, leaving whatever
-                // drift the random walk produces.
-                mainCam.transform.position += shakeOffset;
+                // Each offset replaces the last one, and the last is taken off at the end, so the
+                // camera ends where it started.
+                mainCam.transform.position += shakeOffset - lastOffset;
+                lastOffset = shakeOffset;
 
                 elapsed += Time.deltaTime;
             }
+            if (mainCam != null) mainCam.transform.position -= lastOffset;
         }
     }
 }

@@ -199,7 +199,9 @@ namespace WELDERA
             if (!isDropped || isDetonated || !HighLogic.LoadedSceneIsFlight || !FlightGlobals.ready)
                 return;
 
-            if (triggerMode == "Proximity")
+            // Armed once the colliders are back after the drop, so the ray cannot meet the carrier
+            // or a sibling cluster right after release.
+            if (triggerMode == "Proximity" && collidersActive)
             {
                 Vector3 descentVector;
                 // Below 1 m/s the velocity direction is unreliable, so the ray is cast along the
@@ -382,13 +384,14 @@ namespace WELDERA
 
         private void ApplyBombletDamage(Vector3 pos, float radius, float power)
         {
-            // 1. Damage and Destroy Vessels in Blast Radius
-            foreach (Vessel v in FlightGlobals.Vessels)
+            // 1. Damage and Destroy Vessels in Blast Radius, over copies of the lists since a part
+            // that explodes leaves its vessel, and an emptied vessel leaves the list
+            foreach (Vessel v in new List<Vessel>(FlightGlobals.Vessels))
             {
                 if (v == null || !v.loaded)
                     continue;
 
-                foreach (Part p in v.parts)
+                foreach (Part p in new List<Part>(v.parts))
                 {
                     // Parts are skipped if they are this module's own part.
                     if (p == null || p == part)
@@ -471,6 +474,7 @@ namespace WELDERA
             float intensity = Mathf.Clamp(weightLbs / 3000f, 0.05f, 0.8f);
             float duration = 1.2f;
             float elapsed = 0f;
+            Vector3 lastOffset = Vector3.zero;
 
             while (elapsed < duration)
             {
@@ -480,11 +484,14 @@ namespace WELDERA
                 if (mainCam == null) yield break;
 
                 float damping = Mathf.Lerp(intensity, 0f, elapsed / duration);
-                // Each offset is added to the camera position and never removed. Any other camera
-                // controller would have to correct the position afterwards.
-                mainCam.transform.position += UnityEngine.Random.insideUnitSphere * damping;
+                // Each offset replaces the last one, and the last is taken off at the end, so the
+                // camera ends where it started.
+                Vector3 shakeOffset = UnityEngine.Random.insideUnitSphere * damping;
+                mainCam.transform.position += shakeOffset - lastOffset;
+                lastOffset = shakeOffset;
                 elapsed += Time.deltaTime;
             }
+            if (mainCam != null) mainCam.transform.position -= lastOffset;
         }
     }
 }

@@ -82,8 +82,8 @@ public class Part : MonoBehaviour
     }
 
     /// <summary>
-    /// Once only: onPartWillDie fires, then the part is destroyed, which takes it out of its vessel
-    /// at the end of the frame.
+    /// Once only: onPartWillDie fires, the part leaves its vessel at once, and a vessel whose last
+    /// part goes goes with it; the objects are destroyed at the end of the frame.
     /// </summary>
     public void explode()
     {
@@ -92,12 +92,6 @@ public class Part : MonoBehaviour
         Console.WriteLine("[explode] " + name + " at " + transform.position);
         GameEvents.onPartWillDie.Fire(this);
         Destroy(gameObject);
-    }
-
-    // A vessel whose last part goes goes with it.
-    private void OnDestroy()
-    {
-        if (vessel == null) return;
         vessel.parts.Remove(this);
         if (vessel.parts.Count > 0) return;
         FlightGlobals.Vessels.Remove(vessel);

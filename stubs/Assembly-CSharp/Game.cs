@@ -83,8 +83,15 @@ public class ProtoCrewMember
         Tourist
     }
 
+    public enum RosterStatus
+    {
+        Available,
+        Assigned
+    }
+
     public string name;
     public KerbalType type;
+    public RosterStatus rosterStatus;
 
     public ProtoCrewMember(KerbalType type, string name)
     {
