@@ -1,7 +1,8 @@
 namespace WeldeRa.ForeignKerbalSystem
 {
     /// <summary>
-    /// Declared but not used in the shown code.
+    /// The text themes that the main menu window switches between; Localizer.CurrentTheme keeps
+    /// the choice in PlayerPrefs.
     /// </summary>
     public enum SystemTheme
     {
