@@ -49,7 +49,7 @@ namespace WELDERA
             GameEvents.onPartWillDie.Add(OnPartWillDieHandler);
 
             // Aggressively disable ALL default muzzle explosions, sounds, and particles on the part in editor and active flight
-            foreach (Component component in base.part.GetComponentsInChildren<Component>(true))
+            foreach (Component component in part.GetComponentsInChildren<Component>(true))
             {
                 if (component == null) continue;
 
@@ -304,14 +304,13 @@ namespace WELDERA
             isDetonated = true;
 
             Vector3 bombPos = transform.position;
-            float effectivePowerScale = lbsvalue;
 
             // Register new explosion wavefront for overlap tracking
             activeExplosions.Add(new ExplosionData
             {
                 position = bombPos,
                 radius = explosionradius,
-                effectivePower = effectivePowerScale,
+                effectivePower = lbsvalue,
                 time = Time.time
             });
 
@@ -417,7 +416,7 @@ namespace WELDERA
             // root.
             Part attachedPart = (part != null && part.gameObject != null) ? part : GetValidHostPart();
             if (attachedPart == null) return;
-            FXMonger.Explode(attachedPart, (Vector3d)pos, (double)scale);
+            FXMonger.Explode(attachedPart, pos, scale);
         }
 
         private Part GetValidHostPart()

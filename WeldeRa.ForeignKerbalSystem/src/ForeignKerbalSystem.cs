@@ -565,8 +565,7 @@ namespace WeldeRa.ForeignKerbalSystem
             
             if (WallBuilt || WallBroken)
             {
-                string wallStatus = WallBroken ? Localizer.WallStatusLabel(true) : Localizer.WallStatusLabel(false);
-                GUILayout.Label(wallStatus);
+                GUILayout.Label(Localizer.WallStatusLabel(WallBroken));
             }
 
             if (!string.IsNullOrEmpty(statusMessage))

@@ -16,7 +16,7 @@ namespace WeldeRa.ForeignKerbalSystem
             if (showMenu)
             {
                 GUI.skin = HighLogic.Skin;
-                windowRect = GUILayout.Window(this.GetInstanceID(), windowRect, DrawWindow, Localizer.MenuWindowTitle);
+                windowRect = GUILayout.Window(GetInstanceID(), windowRect, DrawWindow, Localizer.MenuWindowTitle);
             }
         }
 
