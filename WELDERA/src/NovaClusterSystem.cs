@@ -352,12 +352,12 @@ namespace WELDERA
             {
                 // Position ring spread
                 float baseAngle = (360.0f / BOMBLET_COUNT) * i;
-                float jitterX = UnityEngine.Random.Range(-10.0f, 10.0f);
+                float angleJitter = UnityEngine.Random.Range(-10.0f, 10.0f);
                 // Distance is between 25% and 100% of the scatter radius, so no bomblet lands
                 // right on the epicenter.
                 float randomDist = UnityEngine.Random.Range(0.25f, 1.0f) * scatterRadius;
 
-                Quaternion rot = Quaternion.Euler(0, baseAngle + jitterX, 0);
+                Quaternion rot = Quaternion.Euler(0, baseAngle + angleJitter, 0);
                 Vector3 offset = rot * Vector3.forward * randomDist;
                 Vector3 detPos = epicenter + offset;
 
@@ -483,10 +483,10 @@ namespace WELDERA
                 // it is checked again after each wait.
                 if (mainCam == null) yield break;
 
-                float damping = Mathf.Lerp(intensity, 0f, elapsed / duration);
+                float currentShake = Mathf.Lerp(intensity, 0f, elapsed / duration);
                 // Each offset replaces the last one, and the last is taken off at the end, so the
                 // camera ends where it started.
-                Vector3 shakeOffset = UnityEngine.Random.insideUnitSphere * damping;
+                Vector3 shakeOffset = UnityEngine.Random.insideUnitSphere * currentShake;
                 mainCam.transform.position += shakeOffset - lastOffset;
                 lastOffset = shakeOffset;
                 elapsed += Time.deltaTime;
